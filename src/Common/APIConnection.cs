@@ -126,15 +126,17 @@ namespace Common
         {
             string response = null;
 
+            // The setting C4_UPDATE_URL, when set, points at another server or file.
+            string url = Environment.GetEnvironmentVariable("C4_UPDATE_URL") ?? updateUrl;
             try
             {
-                if (updateUrl.Trim().StartsWith("file://")) {
-                    string? fpath = updateUrl.Replace("file://", "");
+                if (url.Trim().StartsWith("file://")) {
+                    string? fpath = url.Replace("file://", "");
                     response = File.ReadAllText(fpath);
                 }
                 else
                 {
-                    var result = await httpClient.GetAsync(updateUrl);
+                    var result = await httpClient.GetAsync(url);
                     result.EnsureSuccessStatusCode();
                     response = await result.Content.ReadAsStringAsync();
                 }

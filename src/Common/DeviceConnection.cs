@@ -574,10 +574,10 @@ namespace Common
                     EnableRaisingEvents = true
                 };
 
-                // Forces the C locale so tool output parsed above stays in a fixed format. Add
-                // throws if the variable already exists in the inherited environment.
-                process.StartInfo.EnvironmentVariables.Add("LANG", "C");
-                process.StartInfo.EnvironmentVariables.Add("LC_ALL", "C");
+                // Forces the C locale so tool output parsed above stays in a fixed format. Set by
+                // index, which also replaces a variable inherited from the environment.
+                process.StartInfo.EnvironmentVariables["LANG"] = "C";
+                process.StartInfo.EnvironmentVariables["LC_ALL"] = "C";
 
                 if (workingDir != null)
                 {
@@ -676,8 +676,8 @@ namespace Common
                 _Disposing = true;
                 foreach (Process p in processList)
                 {
-                    // Kills the whole process tree and waits at most 500 ms per process.
-                    p.Kill(true);
+                    // Kills the process, not its children, and waits at most 500 ms per process.
+                    p.Kill();
                     p.WaitForExit(500);
                 }
             }
