@@ -16,10 +16,11 @@ namespace Common
     class DeviceConnection
     {
         /// <summary>
-        /// Progress ticks the update emits when no prompt directories are pushed: 3 backup steps,
-        /// 12 file removals, 1 after swupdate, 3 for the nv restore branch and 1 at the end make
-        /// 20, and the rest come from "write complete" lines printed by swupdate. Keep this in step
-        /// with the UploadProgressOnPort calls in uploadUpdate_main.
+        /// Progress ticks the update emits besides the prompt files: 1 after the log removal, 3
+        /// backup steps, 12 file removals, 1 after swupdate, 3 for the nv restore branch and 1 at
+        /// the end make 21, and the other 10 come from the "write complete" lines that swupdate
+        /// prints for the firmware files. Keep this in step with the UploadProgressOnPort calls in
+        /// uploadUpdate_main.
         /// </summary>
         public static int PROGRESSBAR_STEPS_DURING_UPDDATE_WITHOUT_PROMPTS = 31;
 

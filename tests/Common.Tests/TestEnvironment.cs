@@ -84,9 +84,21 @@ namespace Common.Tests
         public static Recorder NewUpdater(string metadata = "")
         {
             Metadata(metadata);
-            typeof(APIConnection).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            ResetConnections();
             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
             return new Recorder(new DeviceUpdater());
+        }
+
+        /// <summary>
+        /// Drops the APIConnection and DeviceConnection singletons, so that the next DeviceUpdater
+        /// makes new ones, and lets tool calls run again after a DeviceUpdater.Dispose.
+        /// </summary>
+        public static void ResetConnections()
+        {
+            const BindingFlags privateStatic = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(APIConnection).GetField("_instance", privateStatic).SetValue(null, null);
+            typeof(DeviceConnection).GetField("_instance", privateStatic).SetValue(null, null);
+            typeof(DeviceConnection).GetNestedType("ProcessHandler", BindingFlags.NonPublic).GetField("_Disposing", privateStatic).SetValue(null, false);
         }
     }
 
