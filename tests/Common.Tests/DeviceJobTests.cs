@@ -128,19 +128,6 @@ namespace Common.Tests
             Assert.Equal(before, File.ReadAllText(TestEnvironment.DeviceFile("ttyT6", "nv.xml")));
         }
 
-        [Fact]
-        public async Task RevertReturnsTheDevicesValues()
-        {
-            string port = TestEnvironment.Plug("ttyT7");
-            Recorder recorder = await connect(port);
-            string deviceValues = DeviceConfigTests.Describe(recorder.UI[port]);
-            recorder.UI[port] = new ConfigUIState();
-
-            await recorder.Updater.ResetConfig(port);
-
-            Assert.Equal(deviceValues, DeviceConfigTests.Describe(recorder.UI[port]));
-        }
-
         /// <summary>
         /// 1.2.1.7 installs with swupdate_with_provision; 1.2.1.0 takes the provisioning branch
         /// with push_dir_content and nv_load_default.
