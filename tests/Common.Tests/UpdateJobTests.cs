@@ -77,38 +77,42 @@ namespace Common.Tests
             Assert.EndsWith(": 1.2.2.0", recorder.Updater.GetUpdateVersion());
         }
 
-        [Fact]
-        public async Task SearchForUpdatesDownloadsThePackageWithProgress()
+        /// <summary>
+        /// Connects the sample device, lists the firmware at that path of a listener on
+        /// 127.0.0.1 and searches for updates.
+        /// </summary>
+        static async Task<Recorder> searchForUpdates(string port, string path)
         {
             using (var server = new UpdateServer(""))
             {
                 server.Gate.SetResult(true);
-                string port = TestEnvironment.Plug("ttyU1");
-                Recorder recorder = TestEnvironment.NewUpdater("fw v1.2.2.0 " + server.Url + "update.zip\n");
+                Recorder recorder = TestEnvironment.NewUpdater("fw v1.2.2.0 " + server.Url + path + "\n");
                 await recorder.Updater.OnUsbEvent(new List<string> { port });
-
                 await recorder.Updater.SearchForNewUpdate(port);
-
-                Assert.Equal(Status.StatusDownloadUpdateComplete, recorder.Status[port]);
-                Assert.Equal(100, recorder.ProgressSteps.Last().Item2);
-                Assert.Contains("new update " + port, recorder.Messages);
+                return recorder;
             }
+        }
+
+        [Fact]
+        public async Task SearchForUpdatesDownloadsThePackageWithProgress()
+        {
+            string port = TestEnvironment.Plug("ttyU1");
+
+            Recorder recorder = await searchForUpdates(port, "update.zip");
+
+            Assert.Equal(Status.StatusDownloadUpdateComplete, recorder.Status[port]);
+            Assert.Equal(100, recorder.ProgressSteps.Last().Item2);
+            Assert.Contains("new update " + port, recorder.Messages);
         }
 
         [Fact]
         public async Task DownloadThatAnswers404EndsOnDownloadFailed()
         {
-            using (var server = new UpdateServer(""))
-            {
-                server.Gate.SetResult(true);
-                string port = TestEnvironment.Plug("ttyU2");
-                Recorder recorder = TestEnvironment.NewUpdater("fw v1.2.2.0 " + server.Url + "missing.zip\n");
-                await recorder.Updater.OnUsbEvent(new List<string> { port });
+            string port = TestEnvironment.Plug("ttyU2");
 
-                await recorder.Updater.SearchForNewUpdate(port);
+            Recorder recorder = await searchForUpdates(port, "missing.zip");
 
-                Assert.Equal(Status.StatusDownloadUpdateFailed, recorder.Status[port]);
-            }
+            Assert.Equal(Status.StatusDownloadUpdateFailed, recorder.Status[port]);
         }
 
         [Fact]
