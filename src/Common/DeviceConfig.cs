@@ -1515,7 +1515,7 @@ namespace Common
                 });
 
                 // Only a section at 0x210319 is read member by member. If no known version of the
-                // section exists, the members keep the values they already had.
+                // section exists, every member gets its default below.
                 if (codec_section.Success)
                 {
                     string OutputMessage = "";
@@ -1555,6 +1555,10 @@ namespace Common
 
                 // Reached only when no codec_opus section at any of the four versions exists in
                 // the document.
+                foreach (var member in MembersOfCurrentVersion)
+                {
+                    member.Value = member.DefaultValue;
+                }
                 return Utils.Result.Fail("No codec_opus node found");
             }
 
@@ -1566,9 +1570,8 @@ namespace Common
                 var readValue = _readFromXml(ref XmlDoc);
                 if (!readValue.Success)
                 {
-                    // The log says a default is being set, but no value is assigned here. Members
-                    // were already defaulted inside _readFromXml, or left as they were when no
-                    // section was found.
+                    // No value is assigned here: missing members were already defaulted inside
+                    // _readFromXml.
                     Logger.GetLogger().Print("Failed to read value from xml.", true);
                     Logger.GetLogger().Print(readValue.TabbedError, true);
                     Logger.GetLogger().Print("Setting default value.", true);

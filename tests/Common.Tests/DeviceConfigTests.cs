@@ -80,6 +80,24 @@ namespace Common.Tests
         }
 
         [Fact]
+        public void MissingCodecSectionIsSavedWithTheDefaults()
+        {
+            XmlDocument doc = sampleSettings();
+            XmlNode codec = doc.SelectSingleNode("//item[@name='codec_opus']");
+            codec.ParentNode.RemoveChild(codec);
+
+            string path = Path.GetTempFileName();
+            read(doc).SaveXML(path);
+            var saved = new XmlDocument();
+            saved.Load(path);
+            File.Delete(path);
+
+            Assert.Equal("18300", member(saved, "bitrate").InnerText);
+            Assert.Equal("1", member(saved, "dtx").InnerText);
+            Assert.Equal("121", member(saved, "lbr_slot_capacity").InnerText);
+        }
+
+        [Fact]
         public void SavedSettingsReadBackToTheSameUIState()
         {
             DeviceConfig config = read(sampleSettings());
