@@ -61,7 +61,7 @@ namespace Common
 
         private void getSWMetadata(string response)
         {
-            var lines = response.Split(new[] { Environment.NewLine },
+            var lines = response.Split(new[] { "\r\n", "\n" },
                 StringSplitOptions.RemoveEmptyEntries);
             foreach (var line in lines) {
                 var splits = line.Split((char[])null);
@@ -88,7 +88,7 @@ namespace Common
         }
 
         private void getFWMetadata(string response) {
-            var lines = response.Split(new[] { Environment.NewLine },
+            var lines = response.Split(new[] { "\r\n", "\n" },
                 StringSplitOptions.RemoveEmptyEntries);
             foreach (var line in lines) {
                 var splits = line.Split((char[])null);
@@ -206,6 +206,9 @@ namespace Common
             bool downloadSuccessful = false;
 
             string requestUrl = await GetFWLink();
+            if (requestUrl == null) {
+                return Utils.Result<string>.Fail("No firmware update found");
+            }
             downloadedFirmwareUpdateVesion = await GetFWVersion();
 
             downloadedFirmwareUpdatePath = System.IO.Path.GetTempFileName();
@@ -213,6 +216,9 @@ namespace Common
             if (requestUrl.Trim().StartsWith("file://")) {
                 string? fpath = requestUrl.Replace("file://", "");
                 File.WriteAllBytes(downloadedFirmwareUpdatePath, File.ReadAllBytes(fpath));
+                if (previousDownloadPath != null) {
+                    File.Delete(previousDownloadPath);
+                }
                 return Utils.Result<string>.Ok(downloadedFirmwareUpdatePath);
             }
 
@@ -237,6 +243,9 @@ namespace Common
                 downloadedFirmwareUpdatePath = previousDownloadPath;
                 logger.Print("Failure during download of the latest update", true);
                 return Utils.Result<string>.Fail("Failure during download of the latest update");
+            }
+            if (previousDownloadPath != null) {
+                File.Delete(previousDownloadPath);
             }
 
             return Utils.Result<string>.Ok(downloadedFirmwareUpdatePath);

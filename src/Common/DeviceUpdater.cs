@@ -499,6 +499,8 @@ namespace Common
                 SetProgressBarValue(ComPort, 0);
                 SetStatusBarMessage(ComPort, StatusBarMessageEnum.StatusNoUpdates, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(ComPort) });
                 logger.Print("No updates found", true);
+                // Hands on the package downloaded before, without downloading it again.
+                return await apiConnection.GetLatestUpdate(ComPort);
             }
             SetAvailableVersion(ComPort, Utils.VersionToString(await apiConnection.GetFWVersion()));
             SetProgressBarContinious(ComPort);
@@ -744,13 +746,12 @@ namespace Common
             // install. Otherwise the settings are read from the device for the first time.
             if (device.config != null)
             {
-                await uploadConfig_UploadConfig(device);
+                return await uploadConfig_UploadConfig(device);
             }
             else
             {
                 return await checkDevice_GetConfig(device);
             }
-            return Utils.Result.Ok();
         }
 
         /// <summary>

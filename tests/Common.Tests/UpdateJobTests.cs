@@ -56,10 +56,12 @@ namespace Common.Tests
             }
         }
 
-        [Fact]
-        public async Task NewestVersionsAndLinksArePickedFromTheMetadata()
+        [Theory]
+        [InlineData("\n")]
+        [InlineData("\r\n")]
+        public async Task NewestVersionsAndLinksArePickedFromTheMetadata(string lineEnd)
         {
-            Recorder recorder = TestEnvironment.NewUpdater(string.Join("\n",
+            Recorder recorder = TestEnvironment.NewUpdater(string.Join(lineEnd,
                 "win v1.0.0.3 http://127.0.0.1/win-old",
                 "win v1.0.1.0 http://127.0.0.1/win-new",
                 "win v1.9.0.0 http://127.0.0.1/win-four-words extra",
@@ -67,7 +69,7 @@ namespace Common.Tests
                 "fw v1.2.2.0 http://127.0.0.1/fw-new.zip",
                 "fw 1.9.0.0 http://127.0.0.1/fw-without-v.zip",
                 "v1.2.0.9 http://127.0.0.1/fw-without-word.zip",
-                "readme: see http://127.0.0.1/index") + "\n");
+                "readme: see http://127.0.0.1/index") + lineEnd);
             APIConnection api = APIConnection.GetConnection();
 
             Assert.Equal("v1.2.2.0", Utils.VersionToString(await api.GetFWVersion()));
@@ -113,6 +115,29 @@ namespace Common.Tests
             Recorder recorder = await searchForUpdates(port, "missing.zip");
 
             Assert.Equal(Status.StatusDownloadUpdateFailed, recorder.Status[port]);
+        }
+
+        [Fact]
+        public async Task SearchingAgainAfterTheDownloadEndsOnNoUpdates()
+        {
+            string port = TestEnvironment.Plug("ttyU5");
+            Recorder recorder = TestEnvironment.NewUpdater("fw v1.2.2.0 file://" + TestEnvironment.PackageZip() + "\n");
+            await recorder.Updater.OnUsbEvent(new List<string> { port });
+            await recorder.Updater.SearchForNewUpdate(port);
+
+            await recorder.Updater.SearchForNewUpdate(port);
+
+            Assert.Equal(Status.StatusNoUpdates, recorder.Status[port]);
+        }
+
+        [Fact]
+        public async Task MetadataWithoutFirmwareEndsOnDownloadFailed()
+        {
+            Recorder recorder = TestEnvironment.NewUpdater("win v1.0.0.0 http://127.0.0.1/setup.exe\n");
+
+            await recorder.Updater.SearchForNewUpdate("ttyU6");
+
+            Assert.Equal(Status.StatusDownloadUpdateFailed, recorder.Status["ttyU6"]);
         }
 
         [Fact]
