@@ -81,12 +81,15 @@ namespace Common
             {
                 return Utils.Result.Fail("ERROR: Device " + ComPort + " is busy.");
             }
-            // The busy flag is not released if the awaited call throws, which would leave the port
-            // marked busy.
             busyDevices.Add(ComPort);
-            Utils.Result result = await ping_main(ComPort);
-            busyDevices.Remove(ComPort);
-            return result;
+            try
+            {
+                return await ping_main(ComPort);
+            }
+            finally
+            {
+                busyDevices.Remove(ComPort);
+            }
         }
 
         async Task<Utils.Result<ulong>> getVariant_main(string ComPort)
@@ -133,9 +136,14 @@ namespace Common
                 return Utils.Result<ulong>.Fail("ERROR: Device " + ComPort + " is busy.");
             }
             busyDevices.Add(ComPort);
-            var result = await getVariant_main(ComPort);
-            busyDevices.Remove(ComPort);
-            return result;
+            try
+            {
+                return await getVariant_main(ComPort);
+            }
+            finally
+            {
+                busyDevices.Remove(ComPort);
+            }
         }
 
         async Task<Utils.Result<ulong>> getVersion_main(string ComPort)
@@ -175,9 +183,14 @@ namespace Common
                 return Utils.Result<ulong>.Fail("ERROR: Device " + ComPort + " is busy.");
             }
             busyDevices.Add(ComPort);
-            var result = await getVersion_main(ComPort);
-            busyDevices.Remove(ComPort);
-            return result;
+            try
+            {
+                return await getVersion_main(ComPort);
+            }
+            finally
+            {
+                busyDevices.Remove(ComPort);
+            }
         }
 
         String getSchemaPath()
@@ -243,9 +256,14 @@ namespace Common
                 return Utils.Result<string>.Fail("ERROR: Device " + ComPort + " is busy.");
             }
             busyDevices.Add(ComPort);
-            var result = await getConfig_main(ComPort);
-            busyDevices.Remove(ComPort);
-            return result;
+            try
+            {
+                return await getConfig_main(ComPort);
+            }
+            finally
+            {
+                busyDevices.Remove(ComPort);
+            }
         }
 
         async Task<Utils.Result> uploadConfig_main(String ComPort, String XMLFilePath)
@@ -287,9 +305,14 @@ namespace Common
             }
 
             busyDevices.Add(ComPort);
-            Utils.Result result = await uploadConfig_main(ComPort, XMLFilePath);
-            busyDevices.Remove(ComPort);
-            return result;
+            try
+            {
+                return await uploadConfig_main(ComPort, XMLFilePath);
+            }
+            finally
+            {
+                busyDevices.Remove(ComPort);
+            }
         }
 
         async Task<Utils.Result<ulong>> uploadUpdate_main(String ComPort, ulong DeviceVersion, String UpdateBinPath, ulong UpdateVersion)
@@ -505,9 +528,14 @@ namespace Common
                 return Utils.Result<ulong>.Fail("ERROR: Device " + ComPort + " is busy.");
             }
             busyDevices.Add(ComPort);
-            var result = await uploadUpdate_main(ComPort, DeviceVersion, UpdateBinPath, UpdateVersion);
-            busyDevices.Remove(ComPort);
-            return result;
+            try
+            {
+                return await uploadUpdate_main(ComPort, DeviceVersion, UpdateBinPath, UpdateVersion);
+            }
+            finally
+            {
+                busyDevices.Remove(ComPort);
+            }
         }
 
         /// <summary>
@@ -633,7 +661,10 @@ namespace Common
                         // here.
                         if(!_Disposing)
                         {
-                            processList.Remove(p);
+                            lock (processList)
+                            {
+                                processList.Remove(p);
+                            }
                         }
                         // Ensures asynchronous output reading has finished before the exit code is
                         // reported.
@@ -652,15 +683,19 @@ namespace Common
 
                 try
                 {
-                    process.Start();
-                    if (stdoutHandler != null)
+                    // The lock is held from the start, so that a tool that exits at once is
+                    // removed by the Exited handler only after it was added.
+                    lock (processList)
                     {
-                        process.BeginOutputReadLine();
-                        process.BeginErrorReadLine();
-                    }
+                        process.Start();
+                        if (stdoutHandler != null)
+                        {
+                            process.BeginOutputReadLine();
+                            process.BeginErrorReadLine();
+                        }
 
-                    // The list is shared between this call and the Exited handler without locking.
-                    processList.Add(process);
+                        processList.Add(process);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -675,11 +710,14 @@ namespace Common
             public static void CleanUp()
             {
                 _Disposing = true;
-                foreach (Process p in processList)
+                lock (processList)
                 {
-                    // Kills the process, not its children, and waits at most 500 ms per process.
-                    p.Kill();
-                    p.WaitForExit(500);
+                    foreach (Process p in processList)
+                    {
+                        // Kills the process, not its children, and waits at most 500 ms per process.
+                        p.Kill();
+                        p.WaitForExit(500);
+                    }
                 }
             }
 
