@@ -23,6 +23,16 @@ namespace Common.Tests
             return result.Data;
         }
 
+        static XmlDocument save(DeviceConfig config)
+        {
+            string path = Path.GetTempFileName();
+            config.SaveXML(path);
+            var saved = new XmlDocument();
+            saved.Load(path);
+            File.Delete(path);
+            return saved;
+        }
+
         static XmlNode member(XmlDocument doc, string name)
         {
             return doc.SelectSingleNode("//member[@name='" + name + "']");
@@ -62,11 +72,7 @@ namespace Common.Tests
             codec.AppendChild(etsi);
             member(doc, "bitrate").InnerText = "17000";
 
-            string path = Path.GetTempFileName();
-            read(doc).SaveXML(path);
-            var saved = new XmlDocument();
-            saved.Load(path);
-            File.Delete(path);
+            XmlDocument saved = save(read(doc));
 
             XmlNode upgraded = saved.SelectSingleNode("//item[@name='codec_opus']");
             Assert.Equal("0x210319", upgraded.Attributes["version"].Value);
@@ -86,11 +92,7 @@ namespace Common.Tests
             XmlNode codec = doc.SelectSingleNode("//item[@name='codec_opus']");
             codec.ParentNode.RemoveChild(codec);
 
-            string path = Path.GetTempFileName();
-            read(doc).SaveXML(path);
-            var saved = new XmlDocument();
-            saved.Load(path);
-            File.Delete(path);
+            XmlDocument saved = save(read(doc));
 
             Assert.Equal("18300", member(saved, "bitrate").InnerText);
             Assert.Equal("1", member(saved, "dtx").InnerText);
