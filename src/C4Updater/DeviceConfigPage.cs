@@ -50,8 +50,8 @@ namespace C4Updater
             MainTabs.Visible = visible;
         }
 
-        // called by device updater to set the progress bar to continious mode
-        public void SetProgressBarContinious()
+        // called by device updater to set the progress bar to continuous mode
+        public void SetProgressBarContinuous()
         {
             StatusBarProgress.Style = ProgressBarStyle.Continuous;
         }

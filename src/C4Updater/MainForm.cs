@@ -59,7 +59,7 @@ namespace C4Updater
             updater.UpdateUSB += checkPorts;
             updater.AddDevice += addPage;
             updater.RemoveDevice += removePage;
-            updater.SetProgressBarContinious += port => toPage(port, page => page.SetProgressBarContinious());
+            updater.SetProgressBarContinuous += port => toPage(port, page => page.SetProgressBarContinuous());
             updater.SetProgressBarSpinning += port => toPage(port, page => page.SetProgressBarSpinning());
             updater.SetProgressBarValue += (port, value) => toPage(port, page => page.SetProgressBarValue(value));
             updater.SetProgressBarMaxValue += (port, value) => toPage(port, page => page.SetProgressBarMaxValue(value));

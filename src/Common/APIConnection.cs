@@ -22,7 +22,7 @@ namespace Common
         private ulong newestSoftwareUpdateVersion = Utils.INVALID_VERSION;
 
         private string? downloadedFirmwareUpdatePath;
-        private ulong downloadedFirmwareUpdateVesion = Utils.INVALID_VERSION;
+        private ulong downloadedFirmwareUpdateVersion = Utils.INVALID_VERSION;
 
         public delegate void ProgressChangedHandler(string id, int percentage);
         public delegate void FileCompleteHandler(string id, bool success, HttpStatusCode statusCode, bool IsSuccessStatusCode);
@@ -186,21 +186,21 @@ namespace Common
             return newestSoftwareUpdateURL;
         }
 
-        public async Task<Utils.Result<ulong>> GetDonwloadedVersion() {
+        public async Task<Utils.Result<ulong>> GetDownloadedVersion() {
             if (downloadedFirmwareUpdatePath == null) {
                 return Utils.Result<ulong>.Fail("No downloaded update found.");
             }
 
-            return Utils.Result<ulong>.Ok(downloadedFirmwareUpdateVesion);
+            return Utils.Result<ulong>.Ok(downloadedFirmwareUpdateVersion);
         }
 
         public async Task<Utils.Result<string>> GetLatestUpdate(string Id) {
-            if (downloadedFirmwareUpdateVesion != Utils.INVALID_VERSION && (await GetFWVersion()) <= downloadedFirmwareUpdateVesion)
+            if (downloadedFirmwareUpdateVersion != Utils.INVALID_VERSION && (await GetFWVersion()) <= downloadedFirmwareUpdateVersion)
             {
                 return Utils.Result<string>.Ok(downloadedFirmwareUpdatePath);
             }
 
-            var previousDownloadVersion = downloadedFirmwareUpdateVesion;
+            var previousDownloadVersion = downloadedFirmwareUpdateVersion;
             var previousDownloadPath = downloadedFirmwareUpdatePath;
 
             bool downloadSuccessful = false;
@@ -209,7 +209,7 @@ namespace Common
             if (requestUrl == null) {
                 return Utils.Result<string>.Fail("No firmware update found");
             }
-            downloadedFirmwareUpdateVesion = await GetFWVersion();
+            downloadedFirmwareUpdateVersion = await GetFWVersion();
 
             downloadedFirmwareUpdatePath = System.IO.Path.GetTempFileName();
 
@@ -239,7 +239,7 @@ namespace Common
 
             if (!downloadSuccessful) {
                 File.Delete(downloadedFirmwareUpdatePath);
-                downloadedFirmwareUpdateVesion = previousDownloadVersion;
+                downloadedFirmwareUpdateVersion = previousDownloadVersion;
                 downloadedFirmwareUpdatePath = previousDownloadPath;
                 logger.Print("Failure during download of the latest update", true);
                 return Utils.Result<string>.Fail("Failure during download of the latest update");

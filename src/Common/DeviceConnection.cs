@@ -22,7 +22,7 @@ namespace Common
         /// prints for the firmware files. Keep this in step with the UploadProgressOnPort calls in
         /// uploadUpdate_main.
         /// </summary>
-        public static int PROGRESSBAR_STEPS_DURING_UPDDATE_WITHOUT_PROMPTS = 31;
+        public static int PROGRESSBAR_STEPS_DURING_UPDATE_WITHOUT_PROMPTS = 31;
 
         /// <summary>
         /// Raised once per progress step with the port name. It is invoked without a null check, so

@@ -65,7 +65,7 @@ namespace Common
         /// </summary>
         public event Action<string> AddDevice = (a) => { };
         public event Action<string> RemoveDevice = (a) => { };
-        public event Action<string> SetProgressBarContinious = (a) => { };
+        public event Action<string> SetProgressBarContinuous = (a) => { };
         public event Action<string> SetProgressBarSpinning = (a) => { };
         public event Action<string, int> SetProgressBarValue = (a, b) => { };
         public event Action<string, int> SetProgressBarMaxValue = (a, b) => { };
@@ -182,7 +182,7 @@ namespace Common
             if (!result.Success)
             {
                 logger.Print("ERROR: Failed to ping " + device.ComPort + ": " + result.Error, true);
-                SetProgressBarContinious(device.ComPort);
+                SetProgressBarContinuous(device.ComPort);
                 SetProgressBarValue(device.ComPort, 0);
                 SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusPingFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort) });
                 SetPictureConnected(device.ComPort);
@@ -213,7 +213,7 @@ namespace Common
             }
             if (result.Data != variant)
             {
-                SetProgressBarContinious(device.ComPort);
+                SetProgressBarContinuous(device.ComPort);
                 SetProgressBarValue(device.ComPort, 0);
                 SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusPingFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort) });
                 string error = messages.MessageBoxConnectedDeviceNotSupported;
@@ -242,7 +242,7 @@ namespace Common
             if (!result.Success)
             {
                 logger.Print("ERROR: Failed to read version from " + device.ComPort + ": " + result.Error, true);
-                SetProgressBarContinious(device.ComPort);
+                SetProgressBarContinuous(device.ComPort);
                 SetProgressBarValue(device.ComPort, 0);
                 SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusQueryVersionFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort) });
                 SetPictureConnected(device.ComPort);
@@ -282,7 +282,7 @@ namespace Common
             if (!result.Success)
             {
                 logger.Print("ERROR: Failed to read config from " + device.ComPort, true);
-                SetProgressBarContinious(device.ComPort);
+                SetProgressBarContinuous(device.ComPort);
                 SetProgressBarValue(device.ComPort, 0);
                 SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusQueryConfigFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort) });
                 SetPictureConnected(device.ComPort);
@@ -302,7 +302,7 @@ namespace Common
             if (!configResult.Success)
             {
                 logger.Print("ERROR: Failure during validating config:\n" + configResult.TabbedError, true);
-                SetProgressBarContinious(device.ComPort);
+                SetProgressBarContinuous(device.ComPort);
                 SetProgressBarValue(device.ComPort, 0);
                 SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusQueryConfigFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort) });
                 SetPictureConnected(device.ComPort);
@@ -314,7 +314,7 @@ namespace Common
             }
             device.config = configResult.Data;
             logger.Print("Successfully read device config from " + device.ComPort, true);
-            SetProgressBarContinious(device.ComPort);
+            SetProgressBarContinuous(device.ComPort);
             SetProgressBarMaxValue(device.ComPort, 100);
             SetProgressBarValue(device.ComPort, 100);
             SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusConnected, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort) });
@@ -485,7 +485,7 @@ namespace Common
             SetProgressBarSpinning(ComPort);
             SetStatusBarMessage(ComPort, StatusBarMessageEnum.StatusSearchUpdates, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(ComPort) });
             await apiConnection.CheckAPI();
-            Utils.Result<ulong> downloadedVersion = await apiConnection.GetDonwloadedVersion();
+            Utils.Result<ulong> downloadedVersion = await apiConnection.GetDownloadedVersion();
             // Counts as "no updates" only when a downloaded version is known and the API version
             // is not newer than it.
             bool noUpdates = downloadedVersion.Success;
@@ -495,7 +495,7 @@ namespace Common
             }
             if (noUpdates)
             {
-                SetProgressBarContinious(ComPort);
+                SetProgressBarContinuous(ComPort);
                 SetProgressBarValue(ComPort, 0);
                 SetStatusBarMessage(ComPort, StatusBarMessageEnum.StatusNoUpdates, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(ComPort) });
                 logger.Print("No updates found", true);
@@ -503,7 +503,7 @@ namespace Common
                 return await apiConnection.GetLatestUpdate(ComPort);
             }
             SetAvailableVersion(ComPort, Utils.VersionToString(await apiConnection.GetFWVersion()));
-            SetProgressBarContinious(ComPort);
+            SetProgressBarContinuous(ComPort);
             SetProgressBarValue(ComPort, 0);
             SetProgressBarMaxValue(ComPort, 100);
             SetStatusBarMessage(ComPort, StatusBarMessageEnum.StatusDownloadUpdate, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(ComPort) });
@@ -515,7 +515,7 @@ namespace Common
             if (!result.Success)
             {
                 logger.Print(result.Error, true);
-                SetProgressBarContinious(ComPort);
+                SetProgressBarContinuous(ComPort);
                 SetProgressBarValue(ComPort, 0);
                 SetStatusBarMessage(ComPort, StatusBarMessageEnum.StatusDownloadUpdateFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(ComPort) });
                 return Utils.Result<string>.Fail("Failure during update download:\n" + result.Error);
@@ -581,7 +581,7 @@ namespace Common
         {
             logger.Print("Exrtracting " + zipFilePath, true);
             string tempExtractionPath = null;
-            string exctractedBinDir = null;
+            string extractedBinDir = null;
             ulong pkgid = 0;
             try
             {
@@ -640,9 +640,9 @@ namespace Common
                     Directory.Delete(tempExtractionPath, true);
                     return Utils.Result<UpdateInfo>.Fail(error);
                 }
-                exctractedBinDir = BinDirs[0];
+                extractedBinDir = BinDirs[0];
                 // A missing pkgid.txt throws and is handled by the catch block below.
-                using (StreamReader sr = new StreamReader(Path.Combine(exctractedBinDir, "pkgid.txt")))
+                using (StreamReader sr = new StreamReader(Path.Combine(extractedBinDir, "pkgid.txt")))
                 {
                     string line;
                     if ((line = sr.ReadLine()) != null)
@@ -664,7 +664,7 @@ namespace Common
                 }
                 return Utils.Result<UpdateInfo>.Fail(error);
             }
-            return Utils.Result<UpdateInfo>.Ok(new UpdateInfo { mainDir = tempExtractionPath, binDir = exctractedBinDir, pkgid = pkgid });
+            return Utils.Result<UpdateInfo>.Ok(new UpdateInfo { mainDir = tempExtractionPath, binDir = extractedBinDir, pkgid = pkgid });
         }
 
         /// <summary>
@@ -682,10 +682,10 @@ namespace Common
                     SetProgressBarValue(device.ComPort, ++updateProgress);
                 }
             };
-            SetProgressBarContinious(device.ComPort);
+            SetProgressBarContinuous(device.ComPort);
             // The bar's maximum is the prompt file count plus a fixed number of other steps. For
             // example, 40 prompts plus that constant gives the total number of events expected.
-            SetProgressBarMaxValue(device.ComPort, updateInfo.getNumPrompts() + DeviceConnection.PROGRESSBAR_STEPS_DURING_UPDDATE_WITHOUT_PROMPTS);
+            SetProgressBarMaxValue(device.ComPort, updateInfo.getNumPrompts() + DeviceConnection.PROGRESSBAR_STEPS_DURING_UPDATE_WITHOUT_PROMPTS);
             SetProgressBarValue(device.ComPort, updateProgress);
             // The handler is attached only for the duration of this upload.
             deviceConnection.UploadProgressOnPort += progressChangedDelegate;
@@ -695,7 +695,7 @@ namespace Common
             {
                 string error = result.Error;
                 logger.Print(error, true);
-                SetProgressBarContinious(device.ComPort);
+                SetProgressBarContinuous(device.ComPort);
                 SetProgressBarValue(device.ComPort, 0);
                 SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusInstallUpdateFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort), UpdateVersion = Utils.VersionToString(updateInfo.pkgid) });
                 return Utils.Result.Fail(error);
@@ -717,12 +717,12 @@ namespace Common
             {
                 string extractError = "Extraction failed: " + extractResult.Error;
                 logger.Print(extractError, true);
-                SetProgressBarContinious(ComPort);
+                SetProgressBarContinuous(ComPort);
                 SetProgressBarValue(ComPort, 0);
                 SetStatusBarMessage(ComPort, StatusBarMessageEnum.StatusExtractUpdateFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(ComPort) });
                 return Utils.Result.Fail(extractError);
             }
-            SetProgressBarContinious(ComPort);
+            SetProgressBarContinuous(ComPort);
             SetProgressBarValue(ComPort, 0);
             SetStatusBarMessage(ComPort, StatusBarMessageEnum.StatusInstallUpdate, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(ComPort), UpdateVersion = Utils.VersionToString(extractResult.Data.pkgid) });
             Device device = getDeviceByComPort(ComPort);
@@ -734,11 +734,11 @@ namespace Common
             {
                 string updateError = "Update failed: " + updateResult.Error;
                 logger.Print(updateError, true);
-                SetProgressBarContinious(ComPort);
+                SetProgressBarContinuous(ComPort);
                 SetProgressBarValue(ComPort, 0);
                 return Utils.Result.Fail(updateError);
             }
-            SetProgressBarContinious(ComPort);
+            SetProgressBarContinuous(ComPort);
             SetProgressBarMaxValue(ComPort, 100);
             SetProgressBarValue(ComPort, 100);
             SetStatusBarMessage(ComPort, StatusBarMessageEnum.StatusInstallUpdateComplete, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(ComPort), UpdateVersion = Utils.VersionToString(extractResult.Data.pkgid) });
@@ -820,7 +820,7 @@ namespace Common
                     File.Delete(tempFile);
                 }
                 logger.Print("Failed to create a temporary file: " + ex.Message, true);
-                SetProgressBarContinious(device.ComPort);
+                SetProgressBarContinuous(device.ComPort);
                 SetProgressBarValue(device.ComPort, 0);
                 SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusUploadConfigFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort) });
                 return Utils.Result.Fail("Failed to create a temporary file: " + ex.Message);
@@ -836,13 +836,13 @@ namespace Common
             if (!uploadResult.Success)
             {
                 logger.Print("Failed to upload config to the device: " + uploadResult.Error, true);
-                SetProgressBarContinious(device.ComPort);
+                SetProgressBarContinuous(device.ComPort);
                 SetProgressBarValue(device.ComPort, 0);
                 SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusUploadConfigFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort) });
                 return Utils.Result.Fail("Failed to upload config to the device: " + uploadResult.Error);
             }
             await ResetConfig(device.ComPort);
-            SetProgressBarContinious(device.ComPort);
+            SetProgressBarContinuous(device.ComPort);
             SetProgressBarMaxValue(device.ComPort, 100);
             SetProgressBarValue(device.ComPort, 100);
             SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusUploadConfigComplete, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort) });
@@ -864,7 +864,7 @@ namespace Common
             // are uploaded as they are.
             if (UI != null && !device.config.ReadFromUI(UI).Success)
             {
-                SetProgressBarContinious(device.ComPort);
+                SetProgressBarContinuous(device.ComPort);
                 SetProgressBarValue(device.ComPort, 0);
                 SetStatusBarMessage(device.ComPort, StatusBarMessageEnum.StatusUploadConfigFailed, new StatusBarMessageArgs { ComPort = getStatusBarMessageComPort(device.ComPort) });
                 SetConfigControlsEnabled(ComPort, true);
@@ -921,14 +921,14 @@ namespace Common
             }
             else if (deviceList.Count == 1)
             {
-                Device conencterdDevice = deviceList[0];
-                if (conencterdDevice.Version == Utils.INVALID_VERSION)
+                Device connectedDevice = deviceList[0];
+                if (connectedDevice.Version == Utils.INVALID_VERSION)
                 {
                     deviceVersion = "N/A";
                 }
                 else
                 {
-                    deviceVersion = ((conencterdDevice.Version >> 24) & 0xFF).ToString() + "." + ((conencterdDevice.Version >> 16) & 0xFF).ToString() + "." + ((conencterdDevice.Version >> 8) & 0xFF).ToString() + "." + (conencterdDevice.Version & 0xFF).ToString();
+                    deviceVersion = ((connectedDevice.Version >> 24) & 0xFF).ToString() + "." + ((connectedDevice.Version >> 16) & 0xFF).ToString() + "." + ((connectedDevice.Version >> 8) & 0xFF).ToString() + "." + (connectedDevice.Version & 0xFF).ToString();
                 }
             }
             else

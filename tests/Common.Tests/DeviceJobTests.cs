@@ -149,7 +149,7 @@ namespace Common.Tests
             Assert.Equal("Coach 7", setting("ttyT8", "dev_name"));
             Assert.True(File.Exists(TestEnvironment.DeviceFile("ttyT8", "fs/prompts/english/power_on.raw")));
             Assert.Equal("C4-000123", File.ReadAllText(TestEnvironment.DeviceFile("ttyT8", "fs/priv/nv/serial_no")).Trim());
-            // The install's progress bar: 3 prompts + PROGRESSBAR_STEPS_DURING_UPDDATE_WITHOUT_PROMPTS, ending full.
+            // The install's progress bar: 3 prompts + PROGRESSBAR_STEPS_DURING_UPDATE_WITHOUT_PROMPTS, ending full.
             List<int> install = recorder.ProgressSteps.Where(step => step.Item1 == 34).Select(step => step.Item2).ToList();
             Assert.Equal(Enumerable.Range(0, 35), install);
         }
