@@ -38,7 +38,7 @@ namespace C4Updater
             this.AutoPowerOffInterval.SelectedIndexChanged += configChangedFn;
             this.MicrophoneMutedNotificationInterval.SelectedIndexChanged += configChangedFn;
             this.LowBatteryNotificationInterval.SelectedIndexChanged += configChangedFn;
-            this.BluetoothHeadsetVolumePeepDisabled.CheckedChanged += configChangedFn;
+            this.BTVolumePromptsActive.CheckedChanged += configChangedFn;
             this.DeviceType.SelectedIndexChanged += configChangedFn;
             this.SpeechActivationEnabled.CheckedChanged += configChangedFn;
         }
@@ -70,8 +70,8 @@ namespace C4Updater
             this.MicrophoneMutedNotificationInterval.AutoSize = true;
             this.LowBatteryNotificationIntervalLabel.AutoSize = true;
             this.LowBatteryNotificationInterval.AutoSize = true;
-            this.BluetoothHeadsetVolumePeepDisabledLabel.AutoSize = true;
-            this.BluetoothHeadsetVolumePeepDisabled.AutoSize = true;
+            this.BTVolumePromptsActiveLabel.AutoSize = true;
+            this.BTVolumePromptsActive.AutoSize = true;
             this.DeviceTypeLabel.AutoSize = true;
             this.DeviceType.AutoSize = true;
             this.SpeechActivationEnabledLabel.AutoSize = true;
@@ -154,8 +154,8 @@ namespace C4Updater
             LowBatteryNotificationInterval.Items[7] = Common.Properties.DeviceConfigPageLocalization.LowBatteryNotificationIntervalItem7;
             LowBatteryNotificationInterval.MinimumSize = new System.Drawing.Size(DropDownWidth(LowBatteryNotificationInterval), 0);
 
-            BluetoothHeadsetVolumePeepDisabledLabel.Text = Common.Properties.DeviceConfigPageLocalization.BluetoothHeadsetVolumePeepDisabledLabel;
-            SettingsToolTip.SetToolTip(BluetoothHeadsetVolumePeepDisabledLabel, Common.Properties.DeviceConfigPageLocalization.BluetoothHeadsetVolumePeepDisabledTooltip);
+            BTVolumePromptsActiveLabel.Text = Common.Properties.DeviceConfigPageLocalization.BTVolumePromptsActiveLabel;
+            SettingsToolTip.SetToolTip(BTVolumePromptsActiveLabel, Common.Properties.DeviceConfigPageLocalization.BTVolumePromptsActiveTooltip);
 
             DeviceTypeLabel.Text = Common.Properties.DeviceConfigPageLocalization.DeviceTypeLabel;
             DeviceType.Items[0] = Common.Properties.DeviceConfigPageLocalization.DeviceTypeItem0;
@@ -335,14 +335,14 @@ namespace C4Updater
             this.SettingsTable.Controls.Add(this.LowBatteryNotificationInterval);
             this.SettingsTable.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
 
-            this.BluetoothHeadsetVolumePeepDisabledLabel = new System.Windows.Forms.Label();
-            this.BluetoothHeadsetVolumePeepDisabledLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
-            this.BluetoothHeadsetVolumePeepDisabledLabel.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            this.SettingsTable.Controls.Add(this.BluetoothHeadsetVolumePeepDisabledLabel);
+            this.BTVolumePromptsActiveLabel = new System.Windows.Forms.Label();
+            this.BTVolumePromptsActiveLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            this.BTVolumePromptsActiveLabel.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            this.SettingsTable.Controls.Add(this.BTVolumePromptsActiveLabel);
 
-            this.BluetoothHeadsetVolumePeepDisabled = new System.Windows.Forms.CheckBox();
-            this.BluetoothHeadsetVolumePeepDisabled.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right;
-            this.SettingsTable.Controls.Add(this.BluetoothHeadsetVolumePeepDisabled);
+            this.BTVolumePromptsActive = new System.Windows.Forms.CheckBox();
+            this.BTVolumePromptsActive.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right;
+            this.SettingsTable.Controls.Add(this.BTVolumePromptsActive);
             this.SettingsTable.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
 
             this.DeviceTypeLabel = new System.Windows.Forms.Label();
@@ -453,8 +453,8 @@ namespace C4Updater
         private System.Windows.Forms.ComboBox MicrophoneMutedNotificationInterval;
         private System.Windows.Forms.Label LowBatteryNotificationIntervalLabel;
         private System.Windows.Forms.ComboBox LowBatteryNotificationInterval;
-        private System.Windows.Forms.Label BluetoothHeadsetVolumePeepDisabledLabel;
-        private System.Windows.Forms.CheckBox BluetoothHeadsetVolumePeepDisabled;
+        private System.Windows.Forms.Label BTVolumePromptsActiveLabel;
+        private System.Windows.Forms.CheckBox BTVolumePromptsActive;
         private System.Windows.Forms.Label DeviceTypeLabel;
         private System.Windows.Forms.ComboBox DeviceType;
         private System.Windows.Forms.Label SpeechActivationEnabledLabel;

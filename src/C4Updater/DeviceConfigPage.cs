@@ -217,7 +217,7 @@ namespace C4Updater
             MicrophoneMutedNotificationInterval.Enabled = configControlsEnabled;
             AutoPowerOffInterval.Enabled = configControlsEnabled;
             LowBatteryNotificationInterval.Enabled = configControlsEnabled;
-            BluetoothHeadsetVolumePeepDisabled.Enabled = configControlsEnabled;
+            BTVolumePromptsActive.Enabled = configControlsEnabled;
             DeviceType.Enabled = configControlsEnabled;
             SpeechActivationEnabled.Enabled = configControlsEnabled;
 
@@ -263,7 +263,7 @@ namespace C4Updater
             MicrophoneMutedNotificationInterval.SelectedIndex = state.MutedNotificationIntervalSelectedIndex;
             LowBatteryNotificationInterval.SelectedIndex = state.LowBatteryNotificationIntervalSelectedIndex;
             AutoPowerOffInterval.SelectedIndex = state.AutoPowerOffIntervalSelectedIndex;
-            BluetoothHeadsetVolumePeepDisabled.Checked = state.BTVolumePromptsActive;
+            BTVolumePromptsActive.Checked = state.BTVolumePromptsActive;
             DeviceType.SelectedIndex = state.DeviceTypeSelectedIndex;
             SpeechActivationEnabled.Checked = state.SpeechActivationEnabled;
             // Setting the controls above fires their change handlers, which mark the settings as
@@ -319,7 +319,7 @@ namespace C4Updater
                 MutedNotificationIntervalSelectedIndex = MicrophoneMutedNotificationInterval.SelectedIndex,
                 AutoPowerOffIntervalSelectedIndex = AutoPowerOffInterval.SelectedIndex,
                 LowBatteryNotificationIntervalSelectedIndex = LowBatteryNotificationInterval.SelectedIndex,
-                BTVolumePromptsActive = BluetoothHeadsetVolumePeepDisabled.Checked,
+                BTVolumePromptsActive = BTVolumePromptsActive.Checked,
                 DeviceTypeSelectedIndex = DeviceType.SelectedIndex,
                 SpeechActivationEnabled = SpeechActivationEnabled.Checked
             };

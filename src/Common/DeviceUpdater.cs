@@ -857,7 +857,7 @@ namespace Common
         {
             Device device = getDeviceByComPort(ComPort);
             // A copy of the current settings, used to restore device.config if the upload fails.
-            DeviceConfig bkupDevice = DeviceConfig.Copy(device.config);
+            DeviceConfig backupConfig = DeviceConfig.Copy(device.config);
             SetConfigControlsEnabled(ComPort, false);
             SetUpdateControlsEnabled(ComPort, false);
             // A null UI state skips reading from the UI, and the settings already held in memory
@@ -891,7 +891,7 @@ namespace Common
             if (!result.Success)
             {
                 logger.Print(result.Error, true);
-                device.config.FromConfig(bkupDevice); //on failure revert the config to what it was before
+                device.config.FromConfig(backupConfig); //on failure revert the config to what it was before
             }
             SetConfigControlsEnabled(ComPort, true);
             SetUpdateControlsEnabled(ComPort, true);

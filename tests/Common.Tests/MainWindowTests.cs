@@ -62,7 +62,7 @@ namespace Common.Tests
                 Func<DeviceConfigPage> page = () => field<Dictionary<string, DeviceConfigPage>>(form, "pages").TryGetValue(port, out DeviceConfigPage found) ? found : null;
                 Func<string> shownValues = () => page() == null ? null : string.Join("|", field<Label>(page(), "DeviceVersion").Text,
                     field<ComboBox>(page(), "VoicePromptLanguage").SelectedIndex, field<ComboBox>(page(), "AutoPowerOffInterval").SelectedIndex,
-                    field<CheckBox>(page(), "BluetoothHeadsetVolumePeepDisabled").Checked);
+                    field<CheckBox>(page(), "BTVolumePromptsActive").Checked);
 
                 Assert.Equal("v1.2.1.7|1|2|False", waitFor(form, shownValues, values => values == "v1.2.1.7|1|2|False"));
 
