@@ -90,13 +90,13 @@ namespace C4Updater
         private int DropDownWidth(ComboBox box)
         {
             int maxWidth = 0;
-            int totalWidth = 0;
+            int itemWidth = 0;
             foreach (var item in box.Items)
             {
-                totalWidth = TextRenderer.MeasureText((String)item, box.Font).Width;
-                if (totalWidth > maxWidth)
+                itemWidth = TextRenderer.MeasureText((String)item, box.Font).Width;
+                if (itemWidth > maxWidth)
                 {
-                    maxWidth = (int)totalWidth;
+                    maxWidth = itemWidth;
                 }
             }
             return maxWidth + SystemInformation.VerticalScrollBarWidth;

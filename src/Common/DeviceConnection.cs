@@ -245,8 +245,7 @@ namespace Common
             }
 
             // On success the returned string is a file path, not the config contents.
-            String output = tempDir;
-            return Utils.Result<string>.Ok(output);
+            return Utils.Result<string>.Ok(tempDir);
         }
 
         public async Task<Utils.Result<string>> GetConfig(String ComPort)
@@ -575,7 +574,7 @@ namespace Common
             {
                 if (!string.IsNullOrEmpty(stdout.Data))
                 {
-                    Logger.GetLogger().Print("\t" + (String)userData + ": " + stdout.Data);
+                    Logger.GetLogger().Print("\t" + userData + ": " + stdout.Data);
                 }
             }
 

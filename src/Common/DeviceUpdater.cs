@@ -871,8 +871,7 @@ namespace Common
                 SetUpdateControlsEnabled(ComPort, true);
                 return;
             }
-            ulong deviceVersion = device.Version;
-            if(deviceVersion < (await apiConnection.GetFWVersion()))
+            if(device.Version < (await apiConnection.GetFWVersion()))
             {
                 //if device not up to date, set flag that we are in the middle of an update
                 //it will prevent race conditions where late usb events could mess things up
