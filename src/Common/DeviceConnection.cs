@@ -373,7 +373,7 @@ namespace Common
             // Older device firmware or older update packages need the separate provisioning path;
             // otherwise swupdate_with_provision does it in one step. Both values compare as
             // encoded version numbers from Utils.VersionFromString.
-            bool doProvisioning = DeviceVersion < 16908551UL || UpdateVersion < 16908800UL;
+            bool doProvisioning = DeviceVersion < 0x01020107UL || UpdateVersion < 0x01020200UL;
 
             string swupdateCommand = doProvisioning ? "swupdate" : "swupdate_with_provision";
             // Each "write complete" line from the tool is one progress tick, so the total count
@@ -404,7 +404,7 @@ namespace Common
             if (doProvisioning)
             {
                 // Device firmware older than this version only understands push_dir_content.
-                String provisionCommand = DeviceVersion < 16908545UL ? "push_dir_content" : "push_dir";
+                String provisionCommand = DeviceVersion < 0x01020101UL ? "push_dir_content" : "push_dir";
             
                 string provisionDataDir = Path.Combine(UpdateBinPath, "configs/prompts");
                 // With no prompts directory provisioning silently pushes nothing and continues.
@@ -442,7 +442,7 @@ namespace Common
 
                 // Newer update packages can restore defaults on the device itself; older ones need
                 // the defaults written from the package files.
-                if (UpdateVersion > 16908547UL)
+                if (UpdateVersion > 0x01020103UL)
                 {
                     res = await SendDiagCmd(ComPort, "nv_load_default");
                     if (res != 0)

@@ -8,7 +8,7 @@ namespace Common
     /// <summary>
     /// Version encoding and the result types shared by the updater classes. A version is one byte
     /// per field, major.minor.patch.build, and is written as text with a "v" prefix, e.g.
-    /// 16908551 is "v1.2.1.7".
+    /// 0x01020107 is "v1.2.1.7".
     /// </summary>
     public static class Utils
     {
