@@ -116,12 +116,7 @@ namespace Common.Tests
             };
             Assert.True(config.ReadFromUI(changed).Success);
 
-            string path = Path.GetTempFileName();
-            config.SaveXML(path);
-            Utils.Result<DeviceConfig> reread = DeviceConfig.FromXML(path);
-            File.Delete(path);
-
-            Assert.Equal(Describe(changed), Describe(reread.Data.GetUIState()));
+            Assert.Equal(Describe(changed), Describe(read(save(config)).GetUIState()));
         }
 
         [Fact]
