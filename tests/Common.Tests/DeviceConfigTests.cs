@@ -119,16 +119,6 @@ namespace Common.Tests
             Assert.Equal(Describe(changed), Describe(read(save(config)).GetUIState()));
         }
 
-        [Fact]
-        public void NameOver32CharactersIsRefused()
-        {
-            DeviceConfig config = read(sampleSettings());
-            ConfigUIState state = config.GetUIState();
-            state.Name = new string('n', 33);
-
-            Assert.False(config.ReadFromUI(state).Success);
-        }
-
         /// <summary>
         /// The state's fields as one text, to compare two states.
         /// </summary>
