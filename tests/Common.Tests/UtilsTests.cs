@@ -10,7 +10,7 @@ namespace Common.Tests
         public void VersionTextReadsBackToTheSameNumber()
         {
             ulong version = Utils.VersionFromString("INFO: pkgid 01020107 v1.2.1.7 build");
-            Assert.Equal(16908551UL, version);
+            Assert.Equal(0x01020107UL, version);
             Assert.Equal("v1.2.1.7", Utils.VersionToString(version));
             Assert.Equal(version, Utils.VersionFromString(Utils.VersionToString(version)));
         }
